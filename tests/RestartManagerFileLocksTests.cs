@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace MobilePhoneUpdater.Tests
@@ -65,9 +66,18 @@ namespace MobilePhoneUpdater.Tests
             Directory.Delete(_folder, true);
         }
 
+        /// <summary>
+        /// Process.Start may return before the child has run the file; waits until its name is the file's.
+        /// </summary>
         private void Hold(string executable)
         {
-            _holders.Add(Process.Start(new ProcessStartInfo(executable, "60") { UseShellExecute = false }));
+            Process holder = Process.Start(new ProcessStartInfo(executable, "60") { UseShellExecute = false });
+            _holders.Add(holder);
+            string comm = "/proc/" + holder.Id + "/comm";
+            for (int tries = 0; tries < 500 && File.ReadAllText(comm).Trim() != Path.GetFileName(executable); tries++)
+            {
+                Thread.Sleep(10);
+            }
         }
     }
 }
