@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 // ReSharper disable once CheckNamespace
@@ -67,13 +68,13 @@ namespace MobilePhoneUpdater
             this.Shown += async (_, __) => await ApplyUpdateAsync();
         }
 
-        private async System.Threading.Tasks.Task ApplyUpdateAsync()
+        private async Task ApplyUpdateAsync()
         {
             try
             {
                 // Waiting runs off the UI thread so the form stays responsive for up to about 30.5
                 // seconds.
-                await System.Threading.Tasks.Task.Run(() => WaitForMainProcessExit());
+                await Task.Run(() => WaitForMainProcessExit());
 
                 if (!Directory.Exists(_sourceDirectory))
                 {
@@ -131,7 +132,7 @@ namespace MobilePhoneUpdater
                     _statusLabel.Text = "正在安装更新… " + percent + "%";
                     _progressBar.Value = Math.Max(0, Math.Min(100, percent));
                     // Lets the label and bar repaint, since the copy loop runs on the UI thread.
-                    System.Windows.Forms.Application.DoEvents();
+                    Application.DoEvents();
                 }
 
                 _statusLabel.Text = "更新完成，正在重新启动…";
@@ -152,7 +153,7 @@ namespace MobilePhoneUpdater
                 }
 
                 // A short pause before relaunching the main program.
-                await System.Threading.Tasks.Task.Delay(500);
+                await Task.Delay(500);
 
                 string mainExePath = Path.Combine(_targetDirectory, _exeName);
                 if (!File.Exists(mainExePath))
@@ -198,7 +199,7 @@ namespace MobilePhoneUpdater
             }
 
             // Gives the exited process a moment to release its file handles.
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
 
         private void ScheduleStagingCleanup()
