@@ -6,13 +6,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-// ReSharper disable once CheckNamespace
 namespace MobilePhoneUpdater
 {
     internal sealed class UpdateForm : Form
     {
-        // ReSharper disable once InconsistentNaming
-        private static string VIRTUAL_CAMERA_DLL => "PeldedorVirtualCamera.dll";
+        private const string VirtualCameraDll = "PeldedorVirtualCamera.dll";
 
         private int _mainProcessId;
         private string _sourceDirectory;
@@ -108,7 +106,7 @@ namespace MobilePhoneUpdater
                     catch (IOException)
                     {
                         // 虚拟摄像头 DLL 仍被占用时跳过，其余文件照常更新。
-                        if (!string.Equals(Path.GetFileName(targetFile), VIRTUAL_CAMERA_DLL, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(Path.GetFileName(targetFile), VirtualCameraDll, StringComparison.OrdinalIgnoreCase))
                         {
                             throw;
                         }
@@ -118,7 +116,7 @@ namespace MobilePhoneUpdater
                     }
                     catch (UnauthorizedAccessException)
                     {
-                        if (!string.Equals(Path.GetFileName(targetFile), VIRTUAL_CAMERA_DLL, StringComparison.OrdinalIgnoreCase))
+                        if (!string.Equals(Path.GetFileName(targetFile), VirtualCameraDll, StringComparison.OrdinalIgnoreCase))
                         {
                             throw;
                         }
