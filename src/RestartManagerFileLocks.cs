@@ -76,7 +76,7 @@ namespace MobilePhoneUpdater
             ref uint lpdwRebootReasons);
 
         [DllImport("rstrtmgr.dll")]
-        private static extern int RmEndSession(uint pSessionHandle);
+        private static extern int RmEndSession(uint dwSessionHandle);
 
         /// <summary>
         /// 返回可读的占用程序名称列表（如 "抖音直播伴侣（DouyinLiveAssistant.exe）"）。
